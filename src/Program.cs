@@ -19,6 +19,7 @@ namespace ConverterToUtf8NoBom
 
         private static int Main()
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             UTF8Encoding utf8NoBom = new UTF8Encoding(false);
 
             foreach (string xmlFile in Directory.GetFiles(".", "*.xml"))
