@@ -14,7 +14,7 @@ namespace ConverterToUtf8NoBom.Tests
         private static readonly DateTime OldDate = new DateTime(2020, 1, 2, 3, 4, 5);
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
-        public ProgramTests()
+        static ProgramTests()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
