@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
 // Konwerter z plików .xml w cp-1250 lub iso-8859-2 
@@ -33,7 +34,8 @@ namespace ConverterToUtf8NoBom
                     {
                         using (StreamWriter writerStream = new StreamWriter(xmlFile, false, utf8NoBom))
                         {
-                            writerStream.Write(convertedContent);
+                            // The XML declaration's encoding, if any, is set to the one written.
+                            writerStream.Write(Regex.Replace(convertedContent, "^(<\\?xml\\s[^>]*\\sencoding\\s*=\\s*[\"'])[^\"']*", "${1}UTF-8"));
                         }
 
                         // The write resets the timestamps, so the creation time read before it is
@@ -129,9 +131,8 @@ namespace ConverterToUtf8NoBom
                     }
                     else
                     {
-                        // A common byte without a lead byte clears an earlier UTF-8 verdict, so
-                        // the result depends on byte order and the last such byte wins.
-                        detectedUtf8 = false;
+                        // A common byte without a lead byte, such as a UTF-8 continuation byte of
+                        // another letter, keeps an earlier UTF-8 verdict.
                         foundCommon = true;
                     }
                 }

@@ -54,8 +54,13 @@ namespace ConverterToUtf8NoBom.Tests
         {
             string win = Write("win.xml", Encoding.GetEncoding("windows-1250").GetBytes(PolishText));
             string iso = Write("iso.xml", Encoding.GetEncoding("iso-8859-2").GetBytes(PolishText));
+            string declared = Write("declared.xml", Encoding.GetEncoding("windows-1250").GetBytes(
+                "<?xml version=\"1.0\" encoding=\"windows-1250\"?>" + PolishText));
 
             Run();
+
+            Assert.Equal(Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + PolishText),
+                File.ReadAllBytes(declared));
 
             foreach (string path in new[] { win, iso })
             {
@@ -67,7 +72,8 @@ namespace ConverterToUtf8NoBom.Tests
         [Fact]
         public void LeavesUtf8AndAsciiFilesUntouched()
         {
-            byte[] utf8Bytes = Encoding.UTF8.GetBytes(PolishText);
+            // £ (0xC2 0xA3) ends in a byte that both code pages share, after the Polish letters.
+            byte[] utf8Bytes = Encoding.UTF8.GetBytes(PolishText + "£");
             byte[] asciiBytes = Encoding.ASCII.GetBytes("<a>Zazolc</a>");
             string utf8 = Write("utf8.xml", utf8Bytes);
             string ascii = Write("ascii.xml", asciiBytes);
