@@ -86,9 +86,7 @@ namespace ConverterToUtf8NoBom
         {
             byte prev = 0;
 
-            const bool EXPECT_UTF8 = false;
-
-            bool detectedUtf8 = EXPECT_UTF8;
+            bool detectedUtf8 = false;
             Encoding encoding = null;
             byte[] textBytes = File.ReadAllBytes(fileName);
 
