@@ -14,7 +14,7 @@ namespace ConverterToUtf8NoBom
     internal class Program
     {
         private static readonly List<byte> IsoBytes = new List<byte> { 0xA1, 0xA6, 0xAC, 0xB1, 0xB6, 0xBC };
-        private static readonly List<byte> Win1250 = new List<byte> { 0xA5, 0x8C, 0x8F, 0xB9, 0x9C, 0x9F };
+        private static readonly List<byte> Win1250Bytes = new List<byte> { 0xA5, 0x8C, 0x8F, 0xB9, 0x9C, 0x9F };
         private static readonly List<byte> Utf8PreviousBytes = new List<byte> { 0xC3, 0xC4, 0xC5 };
         private static readonly List<byte> CommonBetweenIsoAndWin1250 = new List<byte> { 0xC6, 0xCA, 0xA3, 0xD1, 0xD3, 0xAF, 0xE6, 0xEA, 0xB3, 0xF1, 0xF3, 0xBF };
 
@@ -109,7 +109,7 @@ namespace ConverterToUtf8NoBom
                         encoding = Encoding.GetEncoding("iso-8859-2");
                     }
                 }
-                else if (Win1250.Contains(currentByte) && !detectedUtf8)
+                else if (Win1250Bytes.Contains(currentByte) && !detectedUtf8)
                 {
                     if (Utf8PreviousBytes.Contains(prev))
                     {
